@@ -165,7 +165,7 @@ namespace ScreenCopy
                 case AdbDeviceFind.FindResult.NO_DEVICE:
                     LoadUsbPageTotal(enRes);
                     break;
-                case AdbDeviceFind.FindResult.SUCCESS:
+                case AdbDeviceFind.FindResult.BS_PHONE:
                     m_TimerUsbSearch.Stop();
                     LoadDispPage("");
                     break;
