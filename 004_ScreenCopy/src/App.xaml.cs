@@ -27,9 +27,6 @@ namespace ScreenCopy
             //  日志初始化
             ScLog.LogHelper.InitLog();
 
-            //  杀死各种进程
-            KillExistProcess(new List<string> { "bs_anchor_tool-noconsole", "adb" });
-
             //  检查 .NetFramework 版本
             if (!GetDotNetVersion("4.6"))
             {
@@ -45,6 +42,9 @@ namespace ScreenCopy
             {
                 Environment.Exit(0);
             }
+
+            //  杀死各种进程
+            KillExistProcess(new List<string> { "bs_anchor_tool-noconsole", "adb" });
         }
 
         public static void KillExistProcess(List<string> _processList)
@@ -77,7 +77,7 @@ namespace ScreenCopy
             // Opens the registry key for the .NET Framework entry. 
             string tVersion = "0";
             using (Microsoft.Win32.RegistryKey ndpKey =
-            Microsoft.Win32.RegistryKey.OpenRemoteBaseKey(Microsoft.Win32.RegistryHive.LocalMachine, "").
+            Microsoft.Win32.Registry.LocalMachine.
             OpenSubKey(@"SOFTWARE\Microsoft\NET Framework Setup\NDP\"))
             {
                 foreach (string versionKeyName in ndpKey.GetSubKeyNames())
@@ -104,12 +104,14 @@ namespace ScreenCopy
                             {
                                 Microsoft.Win32.RegistryKey subVersionKey = versionKey.OpenSubKey(subVersionName);
                                 name = (string)subVersionKey.GetValue("Version", "");
+                                subVersionKey.Close();
                                 if (string.Compare(name, tVersion) > 0)
                                 {
                                     tVersion = name;
                                 }
                             }
                         }
+                        versionKey.Close();
                     }
                 }
 

@@ -602,6 +602,10 @@ namespace ScreenCopy
             catch (Exception ex)
             {
                 LogHelper.err(ex.Message);
+                Task.Factory.StartNew((() =>
+                {
+                    GlobalUse.s_scProp.DisplayDownloadProgress = false;
+                }));
             }
         }
 
@@ -615,6 +619,10 @@ namespace ScreenCopy
             if (e.Cancelled)
             {
                 LogHelper.dbg("Download Cancel!");
+            }
+            else if (e.Error != null)
+            {
+                LogHelper.err("Download fail, " + e.Error.Message);
             }
             else
             {
@@ -655,6 +663,11 @@ namespace ScreenCopy
                     LogHelper.dbg("Disconnect server");
                     m_SocketServer.Shutdown(SocketShutdown.Both);
                 }
+                // Cleared before Close, so the old listener's AcceptCallBack finds null or the new
+                // listener here and returns.
+                Socket oldServer = m_SocketServer;
+                m_SocketServer = null;
+                oldServer.Close();
             }
 
             m_SocketServer = new Socket(SocketType.Stream, ProtocolType.Tcp);
@@ -671,9 +684,9 @@ namespace ScreenCopy
             LogHelper.dbg("Enter AcceptCallBack");
             try
             {
-                if (m_SocketServer == null)
+                if (m_SocketServer == null || m_SocketServer != result.AsyncState)
                 {
-                    LogHelper.dbg("Exit AcceptCallBack, with m_SocketServer == null");
+                    LogHelper.dbg("Exit AcceptCallBack, with m_SocketServer == null or replaced");
                     return;
                 }
 
@@ -715,6 +728,7 @@ namespace ScreenCopy
                 if (0 == size)
                 {
                     m_SocketClient.Close();
+                    m_SocketClient = null;
                     return;
                 }
 

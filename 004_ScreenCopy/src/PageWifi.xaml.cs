@@ -94,6 +94,10 @@ namespace ScreenCopy
                 // bitmap; it stays readable after Close.
                 byte[] bytes = ms.GetBuffer();
                 ms.Close();
+                map.Dispose();
+                qrcode.Dispose();
+                qrCodeData.Dispose();
+                qrGenerator.Dispose();
                 System.Windows.Media.Imaging.BitmapImage bitMap = new System.Windows.Media.Imaging.BitmapImage();
                 bitMap.BeginInit();
                 bitMap.StreamSource = new MemoryStream(bytes);

@@ -133,18 +133,19 @@ namespace ScreenCopy
         }
 
         /// <summary>
-        /// One ping with a 1000 ms timeout. Returns false only when Send throws; the reply status
-        /// is not read.
+        /// One ping with a 1000 ms timeout. True only for a Success reply; false when Send throws.
         /// </summary>
         public static bool IsPingIP(String strIP)
         {
             try
             {
                 // ping IP
-                Ping objPingSender = new Ping();
-                // 执行ping操作，指定超时时间1000ms
-                PingReply PingReplyInfo = objPingSender.Send(strIP, 1000);
-                return true;
+                using (Ping objPingSender = new Ping())
+                {
+                    // 执行ping操作，指定超时时间1000ms
+                    PingReply PingReplyInfo = objPingSender.Send(strIP, 1000);
+                    return PingReplyInfo.Status == IPStatus.Success;
+                }
             }
             catch
             {
