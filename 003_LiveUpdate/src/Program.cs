@@ -132,6 +132,7 @@ namespace LiveUpdate
                         {
                             WriteLog("kill " + p.ProcessName);
                             p.Kill();
+                            p.WaitForExit();
                             break;
                         }
                     }
