@@ -287,7 +287,7 @@ namespace ScreenCopy
             this.Dispatcher.Invoke(new Action(DisconnectScreenCopyUpdate));
             Thread.Sleep(1000);
 
-            if (m_pageD.M_bWifiMode)
+            if (m_pageD.IsWifiMode)
             {
                 Btn_PageWifi.IsChecked = false;
                 Btn_PageWifi.IsChecked = true;

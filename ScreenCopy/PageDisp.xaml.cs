@@ -19,7 +19,7 @@ namespace ScreenCopy
         private bool m_bMute;
         private string m_ScrSize;
 
-        public bool M_bWifiMode { get { return m_bWifiMode; } }
+        public bool IsWifiMode { get { return m_bWifiMode; } }
         
         /// <summary>
         /// Wi-Fi mode starts off until SetWifiPara or WifiMode turns it on.
@@ -29,10 +29,10 @@ namespace ScreenCopy
             InitializeComponent();
             this.m_bMute = _mute;
             this.m_ScrSize = _size;
-            this.Loaded += new RoutedEventHandler(MainWindow_Loaded);
+            this.Loaded += new RoutedEventHandler(PageDisp_Loaded);
         }
 
-        private void MainWindow_Loaded(object sender, RoutedEventArgs e)
+        private void PageDisp_Loaded(object sender, RoutedEventArgs e)
         {
             // 更新emded控件的位置信息
             this.UpdateDispPage(true);
@@ -60,7 +60,7 @@ namespace ScreenCopy
             if (_bForced)
             {
                 LogHelper.dbg("EXE Cold Start!");
-                ctnTest.StartAndEmbedProcess(@"bs_anchor_tool-noconsole.exe", strPara);
+                ctnApp.StartAndEmbedProcess(@"bs_anchor_tool-noconsole.exe", strPara);
                 return;
             }
             if (GlobalUse.s_scProp.DisplaySuc)
@@ -68,12 +68,12 @@ namespace ScreenCopy
                 LogHelper.dbg("EXE Hot Start with DisplaySuc!");
                 // SwitchGif is set on a worker thread and not awaited before launching.
                 Task.Factory.StartNew(delegate { GlobalUse.s_scProp.SwitchGif = true; });
-                ctnTest.StartAndEmbedProcess(@"bs_anchor_tool-noconsole.exe", strPara);
+                ctnApp.StartAndEmbedProcess(@"bs_anchor_tool-noconsole.exe", strPara);
             }
             else if (m_bWifiMode)
             {
                 LogHelper.dbg("EXE Hot Start in WiFi without DisplaySuc!");
-                ctnTest.StartAndEmbedProcess(@"bs_anchor_tool-noconsole.exe", strPara);
+                ctnApp.StartAndEmbedProcess(@"bs_anchor_tool-noconsole.exe", strPara);
             }
         }
 
@@ -109,7 +109,7 @@ namespace ScreenCopy
 
         public void ExitApp()
         {
-            ctnTest.ExitApp();
+            ctnApp.ExitApp();
         }
     }
 }

@@ -28,7 +28,7 @@ namespace ScreenCopy
             m_MaxSize = _maxsize;
             m_BitRate = _bitrate;
             InitializeComponent();
-            this.Loaded += new RoutedEventHandler(MainWindow_Loaded);
+            this.Loaded += new RoutedEventHandler(PageWifi_Loaded);
         }
 
         /// <summary>
@@ -36,7 +36,7 @@ namespace ScreenCopy
         /// </summary>
         /// <param name="sender"></param>
         /// <param name="e"></param>
-        private void MainWindow_Loaded(object sender, RoutedEventArgs e)
+        private void PageWifi_Loaded(object sender, RoutedEventArgs e)
         {
             try
             {
