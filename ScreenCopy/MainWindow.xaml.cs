@@ -49,7 +49,7 @@ namespace ScreenCopy
         private Socket m_SocketServer = null;
         private Socket m_SocketClient = null;
         private object LockObject = new object();
-        private byte[] s_rBuf = new byte[1024];
+        private byte[] m_rBuf = new byte[1024];
 
         private WebClient m_WebClient = null;
         private string m_urlUpdateDownload = "";
@@ -209,8 +209,8 @@ namespace ScreenCopy
         {
             LogHelper.dbg("Screen Copy connect！");
             Task.Factory.StartNew(() => { GlobalUse.s_scProp.DisplaySuc = true; });
-            Change_Page.Visibility = System.Windows.Visibility.Hidden;
-            Disp_Page.Visibility = System.Windows.Visibility.Visible;
+            Change_Page.Visibility = Visibility.Hidden;
+            Disp_Page.Visibility = Visibility.Visible;
             Btn_PageUsb.IsEnabled = false;
             Btn_PageWifi.IsEnabled = false;
             BtnDispSize.Visibility = Visibility.Visible;
@@ -270,7 +270,7 @@ namespace ScreenCopy
 
             if (m_listPort.Count == 3)
             {
-                StartServer("127.0.0.1", (int)m_listPort[2]);
+                StartServer("127.0.0.1", m_listPort[2]);
                 m_pageD.SetWifiPara(m_strIp, m_listPort[0], m_listPort[1], m_listPort[2]);
             }
         }
@@ -387,7 +387,7 @@ namespace ScreenCopy
             }
         }
 
-        int i;
+        int m_TitleBarClicks;
         private void TitleBar_MouseMove(object sender, MouseEventArgs e)
         {
             if (e.LeftButton == MouseButtonState.Pressed)
@@ -398,20 +398,20 @@ namespace ScreenCopy
 
         private void TitleBar_MouseDown(object sender, MouseButtonEventArgs e)
         {
-            i++;
+            m_TitleBarClicks++;
             DispatcherTimer timer = new DispatcherTimer();
             timer.Interval = new TimeSpan(0, 0, 0, 0, 300);
             timer.Tick += (s, e1) =>
             {
                 timer.IsEnabled = false;
-                i = 0;
+                m_TitleBarClicks = 0;
             };
             timer.IsEnabled = true;
 
-            if (i % 2 == 0)
+            if (m_TitleBarClicks % 2 == 0)
             {
                 timer.IsEnabled = false;
-                i = 0;
+                m_TitleBarClicks = 0;
                 Btn_Max.RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent));
             }
         }
@@ -692,7 +692,7 @@ namespace ScreenCopy
 
                 m_SocketClient = m_SocketServer.EndAccept(result);
                 LogHelper.dbg(string.Format("Accept client {0}", m_SocketClient));
-                m_SocketClient.BeginReceive(s_rBuf, 0, 1024, SocketFlags.None, new AsyncCallback(ReceiveCallBack), m_SocketClient);
+                m_SocketClient.BeginReceive(m_rBuf, 0, m_rBuf.Length, SocketFlags.None, new AsyncCallback(ReceiveCallBack), m_SocketClient);
                 m_SocketServer.BeginAccept(new AsyncCallback(AcceptCallBack), m_SocketServer);
                 LogHelper.dbg("Quit AcceptCallBack");
             }
@@ -723,7 +723,7 @@ namespace ScreenCopy
                     return;
                 }
                 int size = m_SocketClient.EndReceive(result);
-                string str = Encoding.UTF8.GetString(s_rBuf, 0, size);
+                string str = Encoding.UTF8.GetString(m_rBuf, 0, size);
 
                 if (0 == size)
                 {
@@ -751,7 +751,7 @@ namespace ScreenCopy
                     return;
                 }
 
-                m_SocketClient.BeginReceive(s_rBuf, 0, 1024, SocketFlags.None, new AsyncCallback(ReceiveCallBack), m_SocketClient);
+                m_SocketClient.BeginReceive(m_rBuf, 0, m_rBuf.Length, SocketFlags.None, new AsyncCallback(ReceiveCallBack), m_SocketClient);
                 LogHelper.dbg("Quit ReceiveCallBack");
             }
             catch (Exception e)
@@ -778,9 +778,7 @@ namespace ScreenCopy
                 LogHelper.war(string.Format("m_SocketClient({0}) is null!", m_SocketClient));
                 return;
             }
-            var list = new List<byte>();
-            list.AddRange(Encoding.UTF8.GetBytes(_msg));
-            byte[] sbuf = list.ToArray();
+            byte[] sbuf = Encoding.UTF8.GetBytes(_msg);
             LogHelper.dbg(string.Format("Send {0}: {1}", m_SocketClient, _msg));
             m_SocketClient.BeginSend(sbuf, 0, sbuf.Length, SocketFlags.None, null, m_SocketClient);
             LogHelper.dbg("Quit SendMsg");
