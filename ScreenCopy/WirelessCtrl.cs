@@ -12,7 +12,7 @@ namespace ScreenCopy
     class WirelessCtrl
     {
         /// <summary>
-        /// Ports picked by the current GetFirstAvailablePort run, which PortIsUsed counts as taken.
+        /// Ports picked by the current GetFirstAvailablePort run, which GetUsedPorts counts as taken.
         /// Shared static state, cleared at the start of each run.
         /// </summary>
         static List<int> m_listPort = new List<int>();
@@ -192,9 +192,7 @@ namespace ScreenCopy
                 // exception gives false.
                 int intTimeout = 120;
                 PingReply objPinReply = objPingSender.Send(strIpOrDName, intTimeout, buffer, objPinOptions);
-                string strInfo = objPinReply.Status.ToString();
-
-                return (strInfo == "Success" ? true : false);
+                return objPinReply.Status == IPStatus.Success;
             }
             catch (System.Exception)
             {
@@ -220,10 +218,7 @@ namespace ScreenCopy
             byte[] buffer = Encoding.ASCII.GetBytes(data);
             int timeout = 500;
             PingReply reply = ping.Send(ip, timeout, buffer, pingOptions);
-            if (reply.Status == IPStatus.Success)
-                return true;
-            else
-                return false;
+            return reply.Status == IPStatus.Success;
         }
 
         //-------------------------
@@ -234,13 +229,13 @@ namespace ScreenCopy
             m_listPort.Clear();
             int iCnt = 0;
 
-            int startPort = 50000;
-            int endPort = 1024;
-            LogHelper.dbg(@"Search port from " + endPort + @" to " + startPort);
+            int endPort = 50000;
+            int startPort = 1024;
+            LogHelper.dbg(@"Search port from " + startPort + @" to " + endPort);
             // Scans upward from 1024 to 49999 and keeps the lowest free ports, e.g. _count 2 with
             // 1024 busy gives 1025 and 1026. A _count of zero or less never matches ++iCnt, so the
             // whole range is scanned and false is returned.
-            for (int i = endPort; i < startPort; i++)
+            for (int i = startPort; i < endPort; i++)
             {
                 if (PortIsAvailable(i))
                 {
@@ -263,7 +258,7 @@ namespace ScreenCopy
         // 使用 IPGlobalProperties
         // C# 可以通过 IPGlobalProperties.GetActiveTcpConnections() 方法获取本机已被使用的 TCP 端口，通过 IPGlobalProperties.GetActiveUdpListeners() 方法获取本机已被使用的 UDP 端口，并且以一个数组返回。（IPGlobalProperties 类位于 System.Net.NetworkInformation 命名空间中）
         //--------------------------------------
-        public static IList PortIsUsed()
+        public static IList GetUsedPorts()
         {
             IPGlobalProperties ipGlobalProperties = IPGlobalProperties.GetIPGlobalProperties();
 
@@ -319,7 +314,7 @@ namespace ScreenCopy
             // form.  We will look through the list, and if our port we would like to use
             // in our TcpClient is occupied, we will set isAvailable to false.
             //遍历所有已监听的TCP端口和正连接的活动TCP端口
-            foreach (object o in PortIsUsed())
+            foreach (object o in GetUsedPorts())
             {
                 // Elements are boxed ints from the ArrayList, so the cast unboxes them. The
                 // used-port list is rebuilt on each call, once per candidate port.
