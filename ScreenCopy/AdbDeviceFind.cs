@@ -177,7 +177,7 @@ namespace ScreenCopy
                 // collected.
                 if (hub != null)
                 {
-                    ShowHub((UsbHub)hub);
+                    ShowHub(hub);
                 }
                 else
                 {

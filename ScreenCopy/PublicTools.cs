@@ -1,6 +1,5 @@
 using System;
 using System.Diagnostics;
-using System.IO;
 using System.Windows;
 using ScLog;
 
@@ -44,12 +43,10 @@ namespace ScreenCopy
                 // program closes its streams, so the call can take longer.
                 p.WaitForExit(1000);
 
-                StreamReader reader = p.StandardOutput;
-                strStdOut = reader.ReadToEnd();
+                strStdOut = p.StandardOutput.ReadToEnd();
                 LogHelper.dbg(strStdOut);
 
-                StreamReader reader2 = p.StandardError;
-                strStdError = reader2.ReadToEnd();
+                strStdError = p.StandardError.ReadToEnd();
                 if (strStdError != "")
                 {
                     LogHelper.err(strStdError);
